@@ -1,0 +1,3 @@
+namespace SiegeChecker.Models;
+
+public enum Severity { Clean, Info, Low, Medium, High, Critical }
