@@ -213,7 +213,7 @@ internal static class SecurityPosture
         Title = "Defender exclusion shields suspicious target",
         Detail = $"{e.Kind} exclusion: {e.Value} — {e.Why}.",
         Evidence = @"HKLM\…\Exclusions\" + e.Kind + " :: " + e.Value,
-        Severity = e.Why.Contains("stale") ? Severity.Mild : Severity.Moderate,
+        Severity = e.Why.Contains("stale") ? Severity.Low : Severity.Medium,
       });
     return l;
   }

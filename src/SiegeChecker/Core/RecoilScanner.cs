@@ -270,7 +270,7 @@ internal static class RecoilScanner
     /// <summary>
     /// True when any camel-split word of at least three letters is a known tool token.
     /// </summary>
-    private static bool LooksWordy(string fileName)
+    internal static bool LooksWordy(string fileName)
     {
         foreach (var word in System.Text.RegularExpressions.Regex.Split(
             Path.GetFileNameWithoutExtension(fileName), "[^A-Za-z0-9]+"))

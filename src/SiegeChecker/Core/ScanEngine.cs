@@ -62,6 +62,14 @@ public sealed class ScanEngine
 
         Progress?.Invoke("Checking DMA…", 90);
         all.AddRange(await Task.Run(() => DmaScanner.Scan(deep), ct));
+        ct.ThrowIfCancellationRequested();
+
+        Progress?.Invoke("Checking Drivers…", 94);
+        all.AddRange(await Task.Run(() => DriverScanner.Scan(deep), ct));
+        ct.ThrowIfCancellationRequested();
+
+        Progress?.Invoke("Checking Recoil Scripts…", 97);
+        all.AddRange(await Task.Run(() => RecoilScanner.Scan(wmi, deep), ct));
 
         Progress?.Invoke("Done.", 100);
         all = all.OrderByDescending(d => (int)d.Severity).ThenBy(d => d.Category).ToList();

@@ -19,7 +19,7 @@ public sealed class Detection
     {
         get
         {
-            if (Severity == Severity.Info) return "All clear — nothing found.";
+            if (Severity == Severity.Clean) return "All clear — nothing found.";
             var t = (Title + " " + Detail).ToUpperInvariant();
             bool Has(params string[] ks) => ks.Any(k => t.Contains(k));
 

@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace SiegeChecker;
+
+public partial class App : Application
+{
+}
