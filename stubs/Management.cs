@@ -71,7 +71,6 @@ public class ManagementClass(string path)
 
 public sealed class ManagementObjectCollection(List<ManagementObject> items) : IEnumerable, IDisposable
 {
-    public int Count => items.Count;
     public IEnumerator GetEnumerator() => items.GetEnumerator();
     public void Dispose() { }
 }
