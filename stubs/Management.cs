@@ -24,9 +24,12 @@ internal static class WmiStore
     // "\\.\root\x" and "root\x" name the same namespace on this machine.
     public static string Normalize(string path) => Regex.Replace(path, @"^\\\\[^\\]+\\", "");
 
+    public static Dictionary<string, List<ManagementObject>> Namespace(string ns) =>
+        Namespaces.TryGetValue(Normalize(ns), out var classes) ? classes : throw new ManagementException("Invalid namespace");
+
     public static List<ManagementObject> Class(string ns, string cls)
     {
-        if (!Namespaces.TryGetValue(Normalize(ns), out var classes)) throw new ManagementException("Invalid namespace");
+        var classes = Namespace(ns);
         if (!classes.TryGetValue(cls, out var list)) classes[cls] = list = new List<ManagementObject>();
         return list;
     }
@@ -35,7 +38,7 @@ internal static class WmiStore
 public class ManagementScope(string path)
 {
     public string Path { get; } = WmiStore.Normalize(path);
-    public void Connect() => WmiStore.Class(Path, "__NAMESPACE");
+    public void Connect() => WmiStore.Namespace(Path);
 }
 
 public class ObjectQuery(string query)

@@ -30,9 +30,10 @@ public sealed class RegistryKey : IDisposable
 
     public void DeleteSubKeyTree(string subkey)
     {
-        var cut = subkey.TrimEnd('\\').LastIndexOf('\\');
-        var parent = cut < 0 ? this : Walk(subkey[..cut], create: false);
-        if (parent is null || !parent._subKeys.Remove(subkey.TrimEnd('\\')[(cut + 1)..]))
+        var path = subkey.TrimEnd('\\');
+        var cut = path.LastIndexOf('\\');
+        var parent = cut < 0 ? this : Walk(path[..cut], create: false);
+        if (parent is null || !parent._subKeys.Remove(path[(cut + 1)..]))
             throw new ArgumentException("Cannot delete a subkey tree because the subkey does not exist.");
     }
 
