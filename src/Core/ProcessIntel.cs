@@ -156,12 +156,13 @@ internal static class ProcessIntel
     /// <summary>
     /// Random token name (MeRfvdgv.exe): mixed case, letters and digits only, with a digit
     /// between letters or too few vowels for a word. notepad.exe / CodeSharpPlus.exe read as words.
+    /// With upperOk an all upper-case stem also counts (Prefetch writes QW3RTY7UIO.EXE-….pf).
     /// </summary>
-    public static bool LooksRandom(string fileName)
+    public static bool LooksRandom(string fileName, bool upperOk = false)
     {
         var stem = Path.GetFileNameWithoutExtension(fileName);
         if (stem.Length < 6 || !stem.All(char.IsAsciiLetterOrDigit)) return false;
-        if (!stem.Any(char.IsAsciiLetterUpper) || !stem.Any(char.IsAsciiLetterLower)) return false;
+        if (!stem.Any(char.IsAsciiLetterUpper) || !upperOk && !stem.Any(char.IsAsciiLetterLower)) return false;
         var letters = stem.Where(char.IsAsciiLetter).Select(char.ToLowerInvariant).ToList();
         int vowels = letters.Count(c => "aeiouy".Contains(c));
         return Regex.IsMatch(stem, "[A-Za-z][0-9]+[A-Za-z]") || vowels * 4 < letters.Count;
@@ -171,15 +172,15 @@ internal static class ProcessIntel
     public static bool LooksWordy(string fileName) => RecoilScanner.LooksWordy(fileName);
 
     /// <summary>Generated-looking 10-11 character stem, any extension (sbkTK1pnTv.zip).</summary>
-    public static bool LooksGenerated(string name)
+    public static bool LooksGenerated(string name, bool upperOk = false)
     {
         var stem = Path.GetFileNameWithoutExtension(name);
-        return stem.Length is 10 or 11 && LooksRandom(name);
+        return stem.Length is 10 or 11 && LooksRandom(name, upperOk);
     }
 
-    /// <summary>Generator-made build: a generated .exe name (eRpC2HXSfK.exe).</summary>
+    /// <summary>Generator-made build: a generated .exe name (eRpC2HXSfK.exe, or QW3RTY7UIO.exe as Prefetch writes it).</summary>
     public static bool IsGeneratorBuild(string fileName) =>
-        fileName.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) && LooksGenerated(fileName);
+        fileName.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) && LooksGenerated(fileName, upperOk: true);
 
     public static bool IsExplicitlyIgnored(string fileName) => Ignored.Contains(fileName);
 }

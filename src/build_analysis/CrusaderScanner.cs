@@ -290,7 +290,7 @@ internal static class CrusaderScanner
             if (!Directory.Exists(pf)) return o;
             foreach (var f in Directory.EnumerateFiles(pf, "*.pf"))
             {
-                var stem = Path.GetFileNameWithoutExtension(f).Split('-')[0];
+                var stem = Path.GetFileNameWithoutExtension(Path.GetFileNameWithoutExtension(f).Split('-')[0]);
                 if (!IsHit(stem + ".exe")) continue;
                 o.Add(new Detection
                 {

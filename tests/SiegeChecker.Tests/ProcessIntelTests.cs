@@ -12,6 +12,7 @@ public class ProcessIntelTests
     [InlineData("notepad.exe", false)]
     [InlineData("CodeSharpPlus.exe", false)]
     [InlineData("Ab1.exe", false)]
+    [InlineData("CLASSPNP.SYS", false)]
     public void LooksRandom_TellsTokenNamesFromWords(string name, bool expected) =>
         Assert.Equal(expected, ProcessIntel.LooksRandom(name));
 
@@ -34,6 +35,8 @@ public class ProcessIntelTests
 
     [Theory]
     [InlineData("eRpC2HXSfK.exe", true)]
+    [InlineData("QW3RTY7UIO.exe", true)]
+    [InlineData("CHROMESETUP.exe", false)]
     [InlineData("eRpC2HXSfKab.exe", false)]
     [InlineData("sbkTK1pnTv.zip", false)]
     public void IsGeneratorBuild_TakesGeneratedExesOnly(string name, bool expected) =>

@@ -10,7 +10,7 @@ using Xunit;
 namespace SiegeChecker.Tests;
 
 /// <summary>
-/// Lays a scan's input down for one test: a temporary HOME and TMPDIR, keys in the stand-in
+/// Lays a scan's input down for one test: a temporary HOME, TMPDIR and current directory, keys in the stand-in
 /// registry, instances in the stand-in WMI and live processes; all is undone on Dispose.
 /// </summary>
 public sealed class TestMachine : IDisposable
@@ -19,6 +19,7 @@ public sealed class TestMachine : IDisposable
     private readonly List<ManagementObject> _wmi = new();
     private static readonly string[] Env = { "HOME", "TMPDIR", "XDG_DATA_HOME", "XDG_CONFIG_HOME" };
     private readonly string?[] _saved = Env.Select(Environment.GetEnvironmentVariable).ToArray();
+    private readonly string _cwd = Environment.CurrentDirectory;
     public string Root { get; } = Directory.CreateTempSubdirectory("sc_").FullName;
     public string Home => Path.Combine(Root, "home");
 
@@ -26,6 +27,7 @@ public sealed class TestMachine : IDisposable
     {
         Environment.SetEnvironmentVariable("HOME", Dir("home"));
         Environment.SetEnvironmentVariable("TMPDIR", Dir("tmp"));
+        Environment.CurrentDirectory = Root;  // relative C:\Windows\... paths land here on Linux
         foreach (var v in new[] { "XDG_DATA_HOME", "XDG_CONFIG_HOME" }) Environment.SetEnvironmentVariable(v, null);
         foreach (var d in new[] { "Downloads", "Desktop", "Documents", ".local/share", ".config" }) Dir("home", d);
     }
@@ -68,6 +70,7 @@ public sealed class TestMachine : IDisposable
         foreach (var hive in new[] { Registry.CurrentUser, Registry.LocalMachine })
             foreach (var k in hive.GetSubKeyNames()) hive.DeleteSubKeyTree(k);
         for (int i = 0; i < Env.Length; i++) Environment.SetEnvironmentVariable(Env[i], _saved[i]);
+        Environment.CurrentDirectory = _cwd;
         try { Directory.Delete(Root, true); } catch { }
     }
 }
