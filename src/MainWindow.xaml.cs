@@ -72,7 +72,7 @@ public partial class MainWindow : Window
             File.WriteAllText(ThemeFile, _dark ? "dark" : "light");
         }
         catch { /* ignore */ }
-        PaintResults(); // re-tint severity colours + verdict for the new palette
+        if (_all.Count > 0) PaintResults(); // re-tint severity colours + verdict for the new palette
     }
 
     private void TopBar_MouseDown(object sender, MouseButtonEventArgs e)
@@ -120,6 +120,7 @@ public partial class MainWindow : Window
         }
         catch (OperationCanceledException)
         {
+            Clear_Click(sender, e); // back to idle: nothing was kept of this scan
             StageLabel.Text = "Scan cancelled.";
             StatusText.Text = "SiegeChecker.world • cancelled";
         }

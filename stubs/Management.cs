@@ -46,7 +46,7 @@ public class ObjectQuery(string query)
     public string QueryString { get; } = query;
 }
 
-public class ManagementObject
+public class ManagementObject : IDisposable
 {
     private readonly Dictionary<string, object?> _props = new(StringComparer.OrdinalIgnoreCase);
     private readonly List<ManagementObject> _home;
@@ -60,6 +60,7 @@ public class ManagementObject
     }
 
     public void Put() { if (!_home.Contains(this)) _home.Add(this); }
+    public void Dispose() { }
     public void Delete() => _home.Remove(this);
 }
 

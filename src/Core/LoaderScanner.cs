@@ -24,7 +24,7 @@ internal static class LoaderScanner
         foreach (var p in procs)
         {
             string name = ""; int pid = -1;
-            try { pid = p.Id; name = p.ProcessName + ".exe"; } catch { continue; }
+            try { pid = p.Id; name = p.ProcessName + ".exe"; } catch { try { p.Dispose(); } catch { } continue; }
             foreach (var t in ExactTargets)
             {
                 if (!string.Equals(name, t, StringComparison.OrdinalIgnoreCase)) continue;
@@ -255,7 +255,7 @@ internal static class LoaderScanner
             foreach (var t in ExactTargets)
             {
                 var prefix = Path.GetFileNameWithoutExtension(t).ToUpperInvariant();
-                foreach (var pf in Directory.EnumerateFiles(prefetch, prefix + "*.pf").Take(3).ToList())
+                foreach (var pf in Directory.EnumerateFiles(prefetch, prefix + ".EXE-*.pf").Take(3).ToList())
                 {
                     var fi = new FileInfo(pf);
                     d.Add(new Detection

@@ -31,8 +31,10 @@ internal static class ProcessIntel
         {
             using var s = new ManagementObjectSearcher(
                 "SELECT ProcessId, ParentProcessId, ExecutablePath, CommandLine, CreationDate FROM Win32_Process");
-            foreach (ManagementObject o in s.Get())
+            using var found = s.Get();
+            foreach (ManagementObject o in found)
             {
+                using var _ = o;
                 try
                 {
                     DateTime? created = null;

@@ -179,7 +179,7 @@ internal static class SecurityPosture
     if (e.Kind == "Processes")
     {
       var stem = vl.Replace(".exe", "");
-      if (LolbinProcs.Any(t => stem == t || stem.EndsWith(@"\" + t) || stem.EndsWith("/" + t) || vl.Contains(t)))
+      if (LolbinProcs.Any(t => stem == t || stem.EndsWith(@"\" + t) || stem.EndsWith("/" + t)))
       {
         e.Suspicious = true;
         e.Why = "LOLBin process excluded — blinds behavioral monitoring";

@@ -99,9 +99,9 @@ internal static class ShellcodeScanner
 
             if (pid == 0 || pid == 4) { try { p.Dispose(); } catch {} continue; } // Idle / System
 
-            // Names with a "." that don't end in .exe are skipped
-            if (procName.Contains('.') &&
-                !procName.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))
+            // Names with a "." whose image doesn't end in .exe are skipped (ProcessName drops only ".exe")
+            if (procName.Contains('.') && exePath.Length > 0 &&
+                !exePath.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))
             {
                 try { p.Dispose(); } catch { }
                 continue;
@@ -306,7 +306,7 @@ internal static class ShellcodeScanner
 
             uint mbiSize = (uint)Marshal.SizeOf<MEMORY_BASIC_INFORMATION>();
             long addr = 0L;
-            long maxAddr = Environment.Is64BitProcess ? 0x7FFFFFFFFFFL : 0x7FFEFFFFL;
+            long maxAddr = Environment.Is64BitProcess ? 0x7FFFFFFFFFFFL : 0x7FFEFFFFL;
             int iter = 0, peInspected = 0;
             var magicBuf = new byte[512];
 

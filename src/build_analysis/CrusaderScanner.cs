@@ -290,7 +290,8 @@ internal static class CrusaderScanner
             if (!Directory.Exists(pf)) return o;
             foreach (var f in Directory.EnumerateFiles(pf, "*.pf"))
             {
-                var stem = Path.GetFileNameWithoutExtension(Path.GetFileNameWithoutExtension(f).Split('-')[0]);
+                var name = Path.GetFileNameWithoutExtension(f); // NAME.EXE-HASH: the hash follows the last '-'
+                var stem = Path.GetFileNameWithoutExtension(name.Contains('-') ? name[..name.LastIndexOf('-')] : name);
                 if (!IsHit(stem + ".exe")) continue;
                 o.Add(new Detection
                 {

@@ -112,7 +112,7 @@ public class ScannerRuleTests
         Dev(@"PCI\VEN_10EE&DEV_9038\4", "Dev board", "xdma");
         Dev(@"PCI\VEN_8086&DEV_1234\5", "PCI Device", "", 28, @"PCI\VEN_8086&DEV_1234", @"PCI\CC_0500");
         Dev(@"PCI\VEN_8086&DEV_15EF\6", "Thunderbolt Controller", "", 28);
-        Dev(@"PCI\CC_0C03\7", "Thunderbolt USB4 Host", "usb4");
+        Dev(@"PCI\VEN_8086&DEV_9A1B\7", "Thunderbolt USB4 Host", "usb4");
         Dev(@"USB\VID_1A86&PID_7523\8", "USB2.0-Serial");
         for (int i = 0; i < 4; i++) Dev($@"HID\VID_046D&PID_C31C\{i}", "HID Keyboard Device", "kbdhid");
         m.Wmi("Win32_SerialPort", ("DeviceID", "COM3"), ("Name", "USB-SERIAL CH340 (COM3)"));
@@ -130,7 +130,7 @@ public class ScannerRuleTests
         Assert.Equal(Severity.Medium, SeverityOf(ds, "HID census: 4 keyboard(s), 0 mouse/mice"));
         Assert.Equal(Severity.Info, SeverityOf(ds, "1 USB serial port(s) present"));
         Assert.Equal(Severity.High, SeverityOf(ds, "DMA-ecosystem tool running: pcileech"));
-        Assert.Contains("Thunderbolt controller(s): 1", Assert.Single(ds, d => d.Title == "DMA posture context").Evidence);
+        Assert.Contains("Thunderbolt controller(s): 2", Assert.Single(ds, d => d.Title == "DMA posture context").Evidence);
         Assert.Equal("DMA sweep: 12 devices, 8 finding(s) ≥ Medium", ds[0].Title);
     }
 

@@ -52,7 +52,7 @@ internal static class DmaScanner
         try
         {
             using var s = new ManagementObjectSearcher(
-                "SELECT DeviceID, Name, Description, Manufacturer, Service, Status, ConfigManagerErrorCode, HardwareID FROM Win32_PnPEntity");
+                "SELECT DeviceID, Name, Description, Manufacturer, Service, Status, ConfigManagerErrorCode, HardwareID, CompatibleID FROM Win32_PnPEntity");
             foreach (ManagementObject o in s.Get().Cast<ManagementObject>())
             {
                 devices++;
@@ -69,7 +69,9 @@ internal static class DmaScanner
                     else hw = o["HardwareID"]?.ToString() ?? "";
                 }
                 catch { }
-                string blob = (id + "\n" + name + "\n" + desc + "\n" + hw).ToUpperInvariant();
+                string compat = ""; // the bare PCI\CC_xxxx class form is only among the compatible IDs
+                try { if (o["CompatibleID"] is string[] ca) compat = string.Join(";", ca); } catch { }
+                string blob = (id + "\n" + name + "\n" + desc + "\n" + hw + "\n" + compat).ToUpperInvariant();
                 
                 bool noDriver = string.IsNullOrEmpty(svc) || code == 28; // 28 = no driver installed
                 bool problem = code is not (0 or 22 or 45);             // 22 = disabled, 45 = removed-stub
@@ -335,7 +337,7 @@ internal static class DmaScanner
         catch { lines.Add("VBS: unknown"); }
         try
         {
-            using var s = new ManagementObjectSearcher("SELECT Name FROM Win32_PnPEntity WHERE DeviceID LIKE 'PCI\\\\CC_0C03%'");
+            using var s = new ManagementObjectSearcher("SELECT Name FROM Win32_PnPEntity WHERE DeviceID LIKE 'PCI\\\\%'");
             int tb = 0;
             foreach (ManagementObject o in s.Get().Cast<ManagementObject>())
                 if ((o["Name"]?.ToString() ?? "").ToUpperInvariant().Contains("THUNDERBOLT")) tb++;

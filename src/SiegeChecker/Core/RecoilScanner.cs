@@ -58,7 +58,7 @@ internal static class RecoilScanner
             int pid = -1;
             try { pid = p.Id; name = p.ProcessName; try { title = p.MainWindowTitle ?? ""; } catch { } }
             catch { // process gone or not accessible; skip silently
-            continue; }
+            try { p.Dispose(); } catch { } continue; }
 
             var low = name.ToLowerInvariant();
             var hit = ProcFlags.FirstOrDefault(f => low.Contains(f));
@@ -304,7 +304,7 @@ internal static class RecoilScanner
             using var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
             if (fs.Length > 400 * 1024) return "";
             using var sr = new StreamReader(fs);
-            var buf = new char[32768]; int n = sr.Read(buf, 0, buf.Length);
+            var buf = new char[400 * 1024]; int n = sr.Read(buf, 0, buf.Length);
             return new string(buf, 0, n);
         }
         catch { return ""; }

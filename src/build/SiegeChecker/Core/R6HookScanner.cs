@@ -79,8 +79,8 @@ internal static class R6HookScanner
             foreach (var (name, file) in loaded)
             {
                 var low = (name + " " + file).ToLowerInvariant();
-                bool inGameDir = !string.IsNullOrEmpty(dir) && !string.IsNullOrEmpty(file) && file.StartsWith(dir, StringComparison.OrdinalIgnoreCase);
-                bool inWindows = low.Contains("\\windows\\system32") || low.Contains("\\windows\\syswow64") || low.Contains("\\windows\\winsxs") || low.Contains("microsoft");
+                bool inGameDir = !string.IsNullOrEmpty(dir) && !string.IsNullOrEmpty(file) && file.StartsWith(dir + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
+                bool inWindows = low.Contains("\\windows\\system32") || low.Contains("\\windows\\syswow64") || low.Contains("\\windows\\winsxs") || (low.Contains("microsoft") && (low.Contains(":\\windows\\") || low.Contains(":\\program files")));
                 bool overlay = KnownOverlayTokens.Any(t => low.Contains(t));
 
                 if (inGameDir || inWindows)
@@ -97,7 +97,7 @@ internal static class R6HookScanner
                 // FOREIGN MODULE OUTSIDE the game dir — the high-signal finding
                 injected++;
                 bool trusted = !string.IsNullOrEmpty(file) && File.Exists(file) && ProcessIntel.HasValidSignature(file);
-                if (lines.Count < 14) lines.Add($"{(trusted ? "signed-foreign" : "UNSIGNED")} HOOK: {name}  [{file}]");
+                lines.Add($"{(trusted ? "signed-foreign" : "UNSIGNED")} HOOK: {name}  [{file}]");
             }
 
             if (injected > 0)
@@ -107,7 +107,7 @@ internal static class R6HookScanner
                     Category = "R6 Hooks",
                     Title = $"Foreign DLLs inside {p.ProcessName} (PID {p.Id}): {injected}",
                     Detail = "Non-game, non-OS modules are mapped into Rainbow Six — cheat injection or overlay. Unsigned ones are hostile until proven otherwise.",
-                    Evidence = string.Join("\n", lines.Take(14)) + $"\nGame: {path}\nModules total: {loaded.Count}",
+                    Evidence = string.Join("\n", lines.OrderBy(s => !s.Contains(" HOOK: ")).Take(14)) + $"\nGame: {path}\nModules total: {loaded.Count}",
                     Severity = lines.Any(s => s.StartsWith("UNSIGNED HOOK")) ? Severity.Critical : Severity.High
                 });
             }
