@@ -83,7 +83,7 @@ internal static class CrusaderScanner
     {
         var o = new List<Detection>();
         var home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
-        var spine = new[]
+        var dropFolders = new[]
         {
             Path.Combine(home, "Downloads"),
             Path.Combine(home, "Desktop"),
@@ -91,7 +91,7 @@ internal static class CrusaderScanner
             Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments)
         }.Distinct(StringComparer.OrdinalIgnoreCase);
 
-        foreach (var root in spine)
+        foreach (var root in dropFolders)
         {
             if (!Directory.Exists(root)) continue;
             List<string> top;
@@ -220,11 +220,11 @@ internal static class CrusaderScanner
                         var raw = p[Math.Max(0, p.LastIndexOfAny(new[] { '\\', '/' }) + 1)..];
                         raw = raw.Split(';')[0].Trim();
                         if (!IsHit(raw)) continue;
-                        int cnt2 = 0;
-                        try { if (cnt.GetValue(v) is byte[] b && b.Length >= 8) cnt2 = BitConverter.ToInt32(b, 4); } catch { }
+                        int runCount = 0;
+                        try { if (cnt.GetValue(v) is byte[] b && b.Length >= 8) runCount = BitConverter.ToInt32(b, 4); } catch { }
                         if (!fam.TryGetValue(raw, out var e)) fam[raw] = e = (new List<string>(), 0);
                         if (e.paths.Count < 4 && !e.paths.Contains(p, StringComparer.OrdinalIgnoreCase)) e.paths.Add(p);
-                        if (cnt2 > e.count) e.count = cnt2;
+                        if (runCount > e.count) e.count = runCount;
                         fam[raw] = e;
                         if (fam.Count > 20) break;
                     }

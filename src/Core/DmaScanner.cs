@@ -218,11 +218,11 @@ internal static class DmaScanner
             using var ps = new ManagementObjectSearcher("SELECT DeviceID, Name FROM Win32_SerialPort");
             foreach (ManagementObject o in ps.Get().Cast<ManagementObject>())
             {
-                string pid = o["DeviceID"]?.ToString() ?? "";
+                string portId = o["DeviceID"]?.ToString() ?? "";
                 string pname = o["Name"]?.ToString() ?? "";
-                string blob = (pid + " " + pname).ToUpperInvariant();
+                string blob = (portId + " " + pname).ToUpperInvariant();
                 if (blob.Contains("USB") || (blob.Contains("SERIAL") && (blob.Contains("CH340") || blob.Contains("CP210") || blob.Contains("FTDI") || blob.Contains("ARDUINO") || blob.Contains("STM") || blob.Contains("PROLIFIC"))))
-                    ports.Add(pid + " — " + pname);
+                    ports.Add(portId + " — " + pname);
             }
             if (ports.Count > 0)
             {

@@ -74,11 +74,10 @@ internal static class DriverScanner
                     var sysDrivers = resolved.ToLowerInvariant().StartsWith(drivers);
                     var userWritable = IsUserWritable(resolved);
                     var hasSig = ProcessIntel.HasValidSignature(resolved);
-                    var fileName2 = Path.GetFileName(resolved);
-                    var randomish = ProcessIntel.LooksRandom(fileName2);
+                    var randomish = ProcessIntel.LooksRandom(fileName);
                     var recent = IsRecent(resolved, 45);
                     var staged = drvStore is not null;
-                    var hasStaged = staged && (drvStore?.Contains(fileName2) ?? false);
+                    var hasStaged = staged && (drvStore?.Contains(fileName) ?? false);
 
                     // 2) UNSIGNED kernel driver — the top BYOVD tell; worse from a user dir
                     //    or with a random-looking name.

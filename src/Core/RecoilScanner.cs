@@ -68,19 +68,19 @@ internal static class RecoilScanner
                 string path = "";
                 try { path = p.MainModule?.FileName ?? w?.ExePath ?? ""; } catch { path = w?.ExePath ?? ""; }
 
-                bool ahkining = low.Contains("ahk") || low.Contains("autohotkey");
+                bool ahkHost = low.Contains("ahk") || low.Contains("autohotkey");
                 bool recoilName = low.Contains("recoil");
                 results.Add(new Detection
                 {
                     Category = "Recoil Scripts",
-                    Title = $"{(recoilName ? "Recoil-named" : ahkining ? "AutoHotkey macro host" : "Macro/mouse tool")}: {name}.exe (PID {pid})",
+                    Title = $"{(recoilName ? "Recoil-named" : ahkHost ? "AutoHotkey macro host" : "Macro/mouse tool")}: {name}.exe (PID {pid})",
                     Detail = recoilName
                         ? "Process name itself references recoil — classic R6S script loader."
-                        : ahkining
+                        : ahkHost
                             ? "AutoHotkey is the #1 R6S recoil-script runtime. Check what script it hosts (command line)."
                             : $"Runs {hit}-related software often abused for recoil macros. Correlate with script files below.",
                     Evidence = $"PATH: {path}\nCMD: {Trunc(w?.CommandLine, 400)}\nWindow: {Trunc(title, 120)}",
-                    Severity = recoilName ? Severity.Critical : ahkining ? Severity.High : Severity.Medium
+                    Severity = recoilName ? Severity.Critical : ahkHost ? Severity.High : Severity.Medium
                 });
             }
             else
@@ -237,10 +237,10 @@ internal static class RecoilScanner
                 {
                     foreach (var sub in Directory.EnumerateDirectories(d))
                     {
-                        var low = Path.GetFileName(sub);
-                        if (!low.StartsWith(".") && !low.StartsWith("$") &&
-                            !low.Equals("Windows", StringComparison.OrdinalIgnoreCase) &&
-                            !low.Equals("node_modules", StringComparison.OrdinalIgnoreCase))
+                        var dirName = Path.GetFileName(sub);
+                        if (!dirName.StartsWith(".") && !dirName.StartsWith("$") &&
+                            !dirName.Equals("Windows", StringComparison.OrdinalIgnoreCase) &&
+                            !dirName.Equals("node_modules", StringComparison.OrdinalIgnoreCase))
                             q.Enqueue((sub, depth + 1));
                     }
                 }

@@ -350,7 +350,7 @@ internal static class ShellcodeScanner
                         peInspected++;
                     }
                 }
-                else if (mbi.State == MEM_COMMIT && rwxFlag(mbi.Protect))
+                else if (mbi.State == MEM_COMMIT && IsRwx(mbi.Protect))
                 {
                     // Shared or mapped RWX memory
                     f.RwxTotal += 1;
@@ -366,7 +366,7 @@ internal static class ShellcodeScanner
         finally { if (h != IntPtr.Zero) CloseHandle(h); }
     }
 
-    private static bool rwxFlag(uint p) =>
+    private static bool IsRwx(uint p) =>
         (p & PAGE_EXECUTE_READWRITE) == PAGE_EXECUTE_READWRITE ||
         (p & PAGE_EXECUTE_WRITECOPY) == PAGE_EXECUTE_WRITECOPY;
 

@@ -78,16 +78,16 @@ internal static class UrlTraceScanner
 
         var histHits = ScanBrowserHistories();
         var watchedHistory = histHits
-            .Select(kv => (url: Watched.FirstOrDefault(x => x.Domain.Equals(kv.Key, StringComparison.OrdinalIgnoreCase)), files: kv.Value))
+            .Select(kv => (url: Watched.FirstOrDefault(x => x.Domain.Equals(kv.Key, StringComparison.OrdinalIgnoreCase)), hits: kv.Value))
             .Where(x => x.url != null)
             .ToList();
 
         if (watchedHistory.Count > 0)
         {
             var lines = new List<string>();
-            foreach (var (url, files) in watchedHistory)
+            foreach (var (url, hits) in watchedHistory)
             {
-                lines.Add($"{url!.Domain} — {string.Join(", ", files.Select(h => $"{h.Browser} {h.Count}×"))}");
+                lines.Add($"{url!.Domain} — {string.Join(", ", hits.Select(h => $"{h.Browser} {h.Count}×"))}");
             }
 
             list.Add(new Detection
@@ -247,8 +247,8 @@ internal static class UrlTraceScanner
                     {
                         int c = CountOcc(data, w.Domain);
                         if (c == 0) continue;
-                        if (!map.TryGetValue(w.Domain, out var list2)) map[w.Domain] = list2 = [];
-                        list2.Add(new Hit(f.Browser, c));
+                        if (!map.TryGetValue(w.Domain, out var hits)) map[w.Domain] = hits = [];
+                        hits.Add(new Hit(f.Browser, c));
                     }
                 }
                 finally
