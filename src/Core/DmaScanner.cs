@@ -53,7 +53,7 @@ internal static class DmaScanner
         {
             using var s = new ManagementObjectSearcher(
                 "SELECT DeviceID, Name, Description, Manufacturer, Service, Status, ConfigManagerErrorCode, HardwareID, CompatibleID FROM Win32_PnPEntity");
-            foreach (ManagementObject o in s.Get().Cast<ManagementObject>())
+            foreach (ManagementObject o in s.Get())
             {
                 devices++;
                 string id = o["DeviceID"]?.ToString() ?? "";
@@ -216,7 +216,7 @@ internal static class DmaScanner
         {
             var ports = new List<string>();
             using var ps = new ManagementObjectSearcher("SELECT DeviceID, Name FROM Win32_SerialPort");
-            foreach (ManagementObject o in ps.Get().Cast<ManagementObject>())
+            foreach (ManagementObject o in ps.Get())
             {
                 string portId = o["DeviceID"]?.ToString() ?? "";
                 string pname = o["Name"]?.ToString() ?? "";
@@ -339,7 +339,7 @@ internal static class DmaScanner
         {
             using var s = new ManagementObjectSearcher("SELECT Name FROM Win32_PnPEntity WHERE DeviceID LIKE 'PCI\\\\%'");
             int tb = 0;
-            foreach (ManagementObject o in s.Get().Cast<ManagementObject>())
+            foreach (ManagementObject o in s.Get())
                 if ((o["Name"]?.ToString() ?? "").ToUpperInvariant().Contains("THUNDERBOLT")) tb++;
             lines.Add(tb > 0
                 ? $"Thunderbolt controller(s): {tb} (PCIe-tunneling = DMA-capable bus)"

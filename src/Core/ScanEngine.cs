@@ -72,7 +72,7 @@ public sealed class ScanEngine
         all.AddRange(await Task.Run(() => RecoilScanner.Scan(wmi, deep), ct));
 
         Progress?.Invoke("Done.", 100);
-        all = all.OrderByDescending(d => (int)d.Severity).ThenBy(d => d.Category).ToList();
+        all = all.OrderByDescending(d => d.Severity).ThenBy(d => d.Category).ToList();
         return (snap, all);
     }
 
@@ -130,7 +130,7 @@ public sealed class ScanEngine
             sb.AppendLine($"[{d.SeverityText}] ({d.Category}) {d.Title}");
             sb.AppendLine($"   {d.Detail}");
             sb.AppendLine($"   Why: {d.What}");
-            if ((int)d.Severity >= (int)Severity.Medium) sb.AppendLine($"   Do:  {d.Do}");
+            if (d.Severity >= Severity.Medium) sb.AppendLine($"   Do:  {d.Do}");
             if (!string.IsNullOrWhiteSpace(d.Evidence))
                 foreach (var l in d.Evidence.Split('\n').Take(6)) sb.AppendLine("   > " + l.Trim());
             sb.AppendLine($"   @ {d.Time:g}");

@@ -371,7 +371,7 @@ internal static class ShellcodeScanner
         (p & PAGE_EXECUTE_WRITECOPY) == PAGE_EXECUTE_WRITECOPY;
 
     private static bool IsRw(uint p) => p == 0x04 /*READWRITE*/ || p == 0x08 /*WRITECOPY*/ ||
-                                        p == 0x40 /*EXECUTE_READWRITE*/ || p == 0x80 /*EXECUTE_WRITECOPY*/;
+                                        p == PAGE_EXECUTE_READWRITE || p == PAGE_EXECUTE_WRITECOPY;
 
     private static bool IsShellSpecificContext(string lowerCmd)
         => lowerCmd.Contains("hidden") || lowerCmd.Contains("bypass") ||
